@@ -211,9 +211,9 @@ namespace JiuquanFleetHD {
                 mass += p.Rigidbody.mass;
                 if (!e.far || p.ShieldedFromAirstream) continue;
 
-                Vector3 localForce =
+                Vector3 farForce =
                     (Vector3)force.GetValue(e.far);
-                Vector3 localTorque =
+                Vector3 farTorque =
                     (Vector3)torque.GetValue(e.far);
 
                 // The moment about the part's centre of mass of its FAR force placed at target,
@@ -221,7 +221,7 @@ namespace JiuquanFleetHD {
                 torqueSum +=
                     Vector3.Cross(target -
                         p.Rigidbody.worldCenterOfMass,
-                        localForce) - localTorque;
+                        farForce) - farTorque;
             }
 
             // Removing the component along the tail's up axis leaves no roll torque about that
